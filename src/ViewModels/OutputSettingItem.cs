@@ -1,0 +1,12 @@
+using VirtualCamera.Modules.MVVM;
+
+namespace VirtualCamera.ViewModels
+{
+    /// <summary>
+    /// 輸出設定
+    /// </summary>
+    class OutputSettingItem : BaseObservableObject
+    {
+        public string Name { get; set; }
+    }
+}
