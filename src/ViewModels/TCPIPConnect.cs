@@ -5,6 +5,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows;
 using VirtualCamera.Helpers.Extensions;
+using VirtualCamera.Models;
 
 namespace VirtualCamera.ViewModels
 {

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace VirtualCamera
+{
+    public partial class App : Application
+    {
+    }
+}

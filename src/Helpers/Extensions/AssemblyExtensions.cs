@@ -1,0 +1,17 @@
+using System.Reflection;
+
+namespace VirtualCamera.Helpers.Extensions
+{
+    static class AssemblyExtensions
+    {
+        public static string GetProductVerion(this Assembly assembly)
+        {
+            return assembly?.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
+        }
+
+        public static string GetAssemblyName(this Assembly assembly)
+        {
+            return assembly?.GetName().Name;
+        }
+    }
+}

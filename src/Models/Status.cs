@@ -1,0 +1,8 @@
+namespace VirtualCamera.Models
+{
+    enum Status
+    {
+        Init,
+        Running,
+    }
+}
