@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Windows;
 using VirtualCamera.ViewModels;
 
@@ -9,6 +10,15 @@ namespace VirtualCamera.Views
         {
             DataContext = MainWindowViewModel.Instance;
             InitializeComponent();
+        }
+
+        /// <summary>
+        /// 關閉視窗時縮到系統匣, 由 Exit 結束程式
+        /// </summary>
+        protected override void OnClosing(CancelEventArgs e)
+        {
+            e.Cancel = true;
+            MainWindowViewModel.Instance.HideWindow();
         }
     }
 }
