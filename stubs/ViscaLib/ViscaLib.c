@@ -78,17 +78,20 @@ static int read_cameras(Camera *cameras)
     return count;
 }
 
-/* The camera at ip_addr, or NULL when no camera answers there. */
-static const Camera *find_camera(const char *ip_addr)
+/* Copies the camera at ip_addr into camera; returns 0 when no camera answers there. */
+static int find_camera(const char *ip_addr, Camera *camera)
 {
-    static Camera cameras[MAX_CAMERAS];
+    Camera cameras[MAX_CAMERAS];
     int count = read_cameras(cameras);
     for (int i = 0; i < count; i++)
     {
         if (strcmp(cameras[i].ip_addr, ip_addr) == 0)
-            return &cameras[i];
+        {
+            *camera = cameras[i];
+            return 1;
+        }
     }
-    return NULL;
+    return 0;
 }
 
 int ExecuteSearch(void)
@@ -109,14 +112,14 @@ void GetSearchItem(int index, SearchCamItem *item)
 
 void GetModelNameByIpAddress(const char *ip_addr, SearchCamItem *item)
 {
-    const Camera *camera = find_camera(ip_addr);
-    copy(item->name, sizeof item->name, camera ? camera->name : "");
+    Camera camera;
+    copy(item->name, sizeof item->name, find_camera(ip_addr, &camera) ? camera.name : "");
 }
 
 void GetCameraID(const char *ip_addr, CommandResult *cmd_result)
 {
-    const Camera *camera = find_camera(ip_addr);
-    copy(cmd_result->result, sizeof cmd_result->result, camera ? camera->camera_id : "");
+    Camera camera;
+    copy(cmd_result->result, sizeof cmd_result->result, find_camera(ip_addr, &camera) ? camera.camera_id : "");
 }
 
 void SetupIpCamera(const char *model_name, const char *ip_address)
