@@ -436,6 +436,12 @@ namespace VirtualCamera.ViewModels
                         }
 
                         Console.WriteLine("add device name: " + addDeviceSearchitem.name);
+
+                        if (ThreadState.Stopped != addDeviceThread.ThreadState || string.IsNullOrEmpty(addDeviceSearchitem.name))
+                        {
+                            Console.WriteLine("Skip invalid device (name: '" + addDeviceSearchitem.name + "', ip: '" + ManualIPAddress + "')");
+                            return;
+                        }
                         
                         DeviceItem deviceItem = new DeviceItem()
                         {
@@ -807,12 +813,18 @@ namespace VirtualCamera.ViewModels
 
         private void ApplyConfig()
         {
-            InitDriverSetting();
+            if (!InitDriverSetting())
+            {
+                return;
+            }
 
             foreach (var device in Devices?.Where(q => q.IsChecked))
             {
                 Console.WriteLine("device: (ip:" + device.IPAddress + ")");
-                ApplyOneDevice(device);
+                if (!ApplyOneDevice(device))
+                {
+                    return;
+                }
             }
 
             if (!is_audio_sample_rate_changed)
@@ -908,7 +920,7 @@ namespace VirtualCamera.ViewModels
             }
         }
 
-        private void ApplyOneDevice(DeviceItem device) {
+        private bool ApplyOneDevice(DeviceItem device) {
             String server_rtsp_product_port_string = "";
 
             string ipAddr = device.IPAddress;
@@ -959,7 +971,7 @@ namespace VirtualCamera.ViewModels
                    ThreadState.Stopped != ffmpegThread.ThreadState) {
                 
                         MessageBox.Show("Failed to stop video or listen thread, please re-apply!");
-                    return;
+                    return false;
                 }
             }
 
@@ -979,6 +991,7 @@ namespace VirtualCamera.ViewModels
             ThreadStart commandThreadDelegate = new ThreadStart(ListenToConnection);
             commandThread = new Thread(commandThreadDelegate);
             commandThread.Start();
+            return true;
         }
 
         static void ServerThreadMain() {
@@ -997,10 +1010,7 @@ namespace VirtualCamera.ViewModels
                     running = false;  // close ffmpeg thread
                                         
                     // wait for ffmpeg thread close
-                    for(int i=0;i<10;i += 1) {
-                        if(ThreadState.Stopped == ffmpegThread.ThreadState) {
-                            break;
-                        }
+                    while(ThreadState.Stopped != ffmpegThread.ThreadState) {
                         Thread.Sleep(300);
                     }
                     running = true;
@@ -1032,7 +1042,7 @@ namespace VirtualCamera.ViewModels
         }
 
         private static void RestartDriver() {
-            Process cmd_process = new Process();
+            using Process cmd_process = new Process();
             ProcessStartInfo start_cmd_info = new ProcessStartInfo();
             start_cmd_info.WindowStyle = ProcessWindowStyle.Hidden;
             start_cmd_info.FileName = "cmd.exe";
@@ -1040,7 +1050,7 @@ namespace VirtualCamera.ViewModels
             cmd_process.StartInfo = start_cmd_info;
             cmd_process.Start();
 
-            Process cmd_process2 = new Process();
+            using Process cmd_process2 = new Process();
             ProcessStartInfo start_cmd_info2 = new ProcessStartInfo();
             start_cmd_info2.WindowStyle = ProcessWindowStyle.Hidden;
             start_cmd_info2.FileName = "cmd.exe";
