@@ -33,7 +33,7 @@ namespace VirtualCamera.ViewModels
                 do
                 {
                     numberOfBytesRead = clientStream.Read(readBuffer, 0, (tmpTcpClient.ReceiveBufferSize));
-                    readstring = Encoding.Default.GetString(readBuffer, 0, numberOfBytesRead);
+                    readstring += Encoding.Default.GetString(readBuffer, 0, numberOfBytesRead);
                 }
                 while (clientStream.DataAvailable);
             }
@@ -52,6 +52,7 @@ namespace VirtualCamera.ViewModels
         private static extern int ExecuteViscaGetSetting(StringBuilder visca_cmd, ref CommandResult cmd_result);
 
         static string mCommand = "";
+        static readonly object mCommandLock = new object();
         TcpClient mTcpClient;
 
         public HandleClient(TcpClient _tmpTcpClient)
@@ -69,7 +70,7 @@ namespace VirtualCamera.ViewModels
 
                 if (values.Length == 2)
                 {
-                    lock (mCommand)
+                    lock (mCommandLock)
                         mCommand = str;
                     mComm.SendMsg("AAA", mTcpClient);
                 }
@@ -85,17 +86,17 @@ namespace VirtualCamera.ViewModels
                 else
                 {
                     Console.WriteLine("GetPropConfig: failed to parse command (line: '" + str + "')");
+                    mTcpClient.Close();
                     return;
                 }
                 mTcpClient.Close();
             }
 
-            catch
+            catch (Exception ex)
             {
-                // if a client close the connection by force
-                Console.WriteLine("客戶端強制關閉連線!");
+                // such as a client that closed the connection by force
+                Console.WriteLine("Communicate: failed to handle the command (" + ex.Message + ")");
                 mTcpClient.Close();
-                Console.Read();
                 return;
             }
         }
@@ -103,7 +104,7 @@ namespace VirtualCamera.ViewModels
         public void SendCommand()
         {
             string str;
-            lock (mCommand)
+            lock (mCommandLock)
             {
                 str = mCommand;
                 mCommand = "";
