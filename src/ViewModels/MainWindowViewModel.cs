@@ -60,7 +60,7 @@ namespace VirtualCamera.ViewModels
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         public unsafe delegate bool CallbackDelegateAudio(IntPtr data, int size);
         [DllImport("streaming.dll", CallingConvention = CallingConvention.Cdecl)]
-        private static extern unsafe int hw_decode(StringBuilder device_type, StringBuilder input_file, StringBuilder format_str, bool* running, bool* is_audio_sample_rate_changedd, int audio_delay, CallbackDelegate func, CallbackDelegateAudio funcAudio);
+        private static extern unsafe int hw_decode(StringBuilder device_type, StringBuilder input_file, StringBuilder format_str, bool* running, bool* is_audio_sample_rate_changed, int audio_delay, CallbackDelegate func, CallbackDelegateAudio funcAudio);
         [DllImport("ViscaLib.dll", CallingConvention = CallingConvention.Cdecl)]
         private static extern void GetModelNameByIpAddress(StringBuilder ip_addr, ref SearchCamItem item);
         [DllImport("ViscaLib.dll", CallingConvention = CallingConvention.Cdecl)]
@@ -103,7 +103,7 @@ namespace VirtualCamera.ViewModels
             {
                 InitStreamSetting();
                 InitOutputSetting();
-                LoadDevieSettings();
+                LoadDeviceSettings();
                 InitDevices();
 
                 Status = Status.Running;
@@ -733,7 +733,7 @@ namespace VirtualCamera.ViewModels
             element.Add(elementItem);
         }
 
-        private void LoadDevieSettings()
+        private void LoadDeviceSettings()
         {
             try
             {
@@ -749,7 +749,7 @@ namespace VirtualCamera.ViewModels
             }
             catch (Exception ex)
             {
-                LogUtility.Error($"[MainWindowViewModel] LoadDevieSettings Exception", ex);
+                LogUtility.Error($"[MainWindowViewModel] LoadDeviceSettings Exception", ex);
             }
         }
 
@@ -892,15 +892,15 @@ namespace VirtualCamera.ViewModels
 
         public static unsafe void DoFFMpeg() {
             StringBuilder camera_path_string_builder = new StringBuilder("rtsp://" + camera_path);
-            Console.WriteLine($"DoFFMpeg: camera_path: 'rtsp://{camera_path.Substring(camera_path.LastIndexOf('@') + 1)}', ffmp`egFormat: '{ffmpegFormat}'");
+            Console.WriteLine($"DoFFMpeg: camera_path: 'rtsp://{camera_path.Substring(camera_path.LastIndexOf('@') + 1)}', ffmpegFormat: '{ffmpegFormat}'");
 
             fixed (bool* p = &running, q = &is_audio_sample_rate_changed) {
                 Console.WriteLine("hw_decode start. ffmpegFormat: " + ffmpegFormat);
                 hw_decode(new StringBuilder("d3d11va"), camera_path_string_builder, new StringBuilder(ffmpegFormat), p, q, audioDelayTime, DriverInterface.SetData, DriverInterface.SetDataAudio);
 
-                // show RestartDialog only when audo sample rate is changed
+                // show RestartDialog only when audio sample rate is changed
                 if (is_audio_sample_rate_changed) {
-                    Console.WriteLine("DoFFMpeg stopped due to audo sample rate is changed!");
+                    Console.WriteLine("DoFFMpeg stopped due to audio sample rate is changed!");
                     Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() =>
                     {
                         ShowRestartDialog();

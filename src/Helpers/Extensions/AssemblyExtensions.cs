@@ -4,7 +4,7 @@ namespace VirtualCamera.Helpers.Extensions
 {
     static class AssemblyExtensions
     {
-        public static string GetProductVerion(this Assembly assembly)
+        public static string GetProductVersion(this Assembly assembly)
         {
             return assembly?.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
         }
