@@ -296,7 +296,7 @@ namespace VirtualCamera.ViewModels
                 }
                 catch (Exception ex)
                 {
-                    VirtualCamera.Helpers.Utilities.LogUtility.Error($"Scan Exception", ex);
+                    LogUtility.Error($"Scan Exception", ex);
                 }
                 finally
                 {
@@ -407,7 +407,7 @@ namespace VirtualCamera.ViewModels
                 RaisePropertyChanged(nameof(ProgressValue));
 
                 addDeviceThread = new Thread(DoAddDevice);
-                addDeviceThread.Start((Object)ManualIPAddress);
+                addDeviceThread.Start(ManualIPAddress);
 
                 Task.Run(() =>
                 {
@@ -464,7 +464,7 @@ namespace VirtualCamera.ViewModels
                     }
                     catch (Exception ex)
                     {
-                        VirtualCamera.Helpers.Utilities.LogUtility.Error($"Scan Exception", ex);
+                        LogUtility.Error($"Scan Exception", ex);
                     }
                     finally
                     {
@@ -636,8 +636,7 @@ namespace VirtualCamera.ViewModels
         {
             get
             {
-                string configPath = "C:\\Contoso\\Virtual Camera 2.0\\SavedDeviceItems.xml";
-                return configPath;
+                return "C:\\Contoso\\Virtual Camera 2.0\\SavedDeviceItems.xml";
             }
         }
 
@@ -856,7 +855,7 @@ namespace VirtualCamera.ViewModels
             }
             catch (Exception ex)
             {
-                VirtualCamera.Helpers.Utilities.LogUtility.Error($"[MainWindowViewModel] ShowInformation Exception", ex);
+                LogUtility.Error($"[MainWindowViewModel] ShowInformation Exception", ex);
             }
         }
 
@@ -980,16 +979,13 @@ namespace VirtualCamera.ViewModels
             thread_running = true;
             running = true;
 
-            ThreadStart threadDelegate = new ThreadStart(ServerThreadMain);
-            serverThread = new Thread(threadDelegate);
+            serverThread = new Thread(ServerThreadMain);
             serverThread.Start();
 
-            ThreadStart viscaThreadDelegate = new ThreadStart(ViscaThreadMain);
-            viscaThread = new Thread(viscaThreadDelegate);
+            viscaThread = new Thread(ViscaThreadMain);
             viscaThread.Start();
 
-            ThreadStart commandThreadDelegate = new ThreadStart(ListenToConnection);
-            commandThread = new Thread(commandThreadDelegate);
+            commandThread = new Thread(ListenToConnection);
             commandThread.Start();
             return true;
         }
@@ -1032,8 +1028,7 @@ namespace VirtualCamera.ViewModels
                 ++count;
                 
                 if(count == 5) {
-                    ThreadStart command_thread_delegate = new ThreadStart( new HandleClient(null).SendCommand );
-                    Thread command_thread = new Thread(command_thread_delegate);
+                    Thread command_thread = new Thread(new HandleClient(null).SendCommand);
                     command_thread.IsBackground = true;
                     command_thread.Start();
                     count = 0;
@@ -1075,7 +1070,6 @@ namespace VirtualCamera.ViewModels
                 Console.WriteLine("等待客戶端連線中... \n");
 
                 // Enter the listening loop.
-                int count = 0;
                 while(thread_running)
                 {
                     // Perform a blocking call to accept requests.
@@ -1091,8 +1085,7 @@ namespace VirtualCamera.ViewModels
                     if(client.Connected) {
                         Console.WriteLine("連線成功!");
 
-                        Thread t = new Thread(new ThreadStart(new HandleClient(client).Communicate));
-                        count = count + 1;
+                        Thread t = new Thread(new HandleClient(client).Communicate);
 
                         t.IsBackground=true;
                         t.Start();
