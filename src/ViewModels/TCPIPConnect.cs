@@ -86,8 +86,6 @@ namespace VirtualCamera.ViewModels
                 else
                 {
                     Console.WriteLine("GetPropConfig: failed to parse command (line: '" + str + "')");
-                    mTcpClient.Close();
-                    return;
                 }
                 mTcpClient.Close();
             }
